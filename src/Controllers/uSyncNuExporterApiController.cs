@@ -78,7 +78,7 @@ namespace uSync.Exporter.Controllers
             _itemManagers = itemManagers;
             _exporterService = exporterService;
             _handlerService = handlerService;
-            _disableImport = _options.Disabled;
+            _disableImport = _options.ImportIsDisabled();
 
             var _ = hostingEnvironment.SiteName;
 
@@ -265,7 +265,7 @@ namespace uSync.Exporter.Controllers
                 if (manager is not null)
                 {
                     var item = manager.GetEntity(new SyncTreeItem { SectionAlias = "", TreeAlias = "", Id = exportItem.Id.ToString() });
-                    return (item.Name, item.Udi);
+                    return (item?.Name, item?.Udi);
                 }
             }
 
