@@ -41,7 +41,7 @@ public static class UmbracoHostExtensions
         var hosting = new SiteHostingEnvironment(builder.Environment);
         var loggerFactory = LoggerFactory.Create(x => x.AddConsole());
         var typeLoader = new TypeLoader(
-            new TypeFinder(loggerFactory.CreateLogger<TypeFinder>(), new DefaultUmbracoAssemblyProvider(Assembly.GetEntryAssembly(), loggerFactory, null), null, null),
+            new TypeFinder(loggerFactory.CreateLogger<TypeFinder>(), new DefaultUmbracoAssemblyProvider(Assembly.Load(builder.Environment.ApplicationName), loggerFactory, null), null, null),
             loggerFactory.CreateLogger<TypeLoader>());
         var umbraco = new UmbracoBuilder(builder.Services, builder.Configuration, typeLoader, loggerFactory, new NoopProfiler(), AppCaches.NoCache, hosting);
 
