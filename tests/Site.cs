@@ -71,6 +71,6 @@ public class Site : IDisposable
 
 public class DefaultSite() : Site();
 
-public class ImportDisabledSite() : Site("--uSync:Exporter:Settings:ImportDisabled=true", "--uSync:Exporter:Settings:MaxRequestBodySize=100000");
+public class ImportDisabledSite() : Site("--uSync:Exporter:Settings:ImportDisabled=true", "--uSync:Exporter:Settings:PageSize=1", "--uSync:Exporter:Settings:MaxRequestBodySize=100000");
 
 public class DisabledSite() : Site("--uSync:Exporter:Settings:Enabled=false");

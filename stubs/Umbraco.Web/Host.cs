@@ -151,7 +151,7 @@ public class SiteBackOfficeSecurity : IBackOfficeSecurityAccessor, IBackOfficeSe
     public IBackOfficeSecurity BackOfficeSecurity => IsAuthenticated() ? this : null;
 
     public IUser CurrentUser => IsAuthenticated()
-        ? new User(new GlobalSettings(), UserName, UserName, UserName, string.Empty)
+        ? new User(new GlobalSettings()) { Name = UserName, Username = UserName, Email = UserName }
         : null;
 
     private string UserName => _httpContextAccessor.HttpContext.User.Identity.Name;
