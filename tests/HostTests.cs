@@ -124,6 +124,8 @@ public class ImportDisabledTests(ImportDisabledSite site) : IClassFixture<Import
         Assert.Equal("create,sort,usyncexport,refreshNode", HostTests.Menu(site, "content", "-1"));
         Assert.Equal("create,refreshNode", HostTests.Menu(site, "documentTypes", "-1"));
         Assert.Equal("create,export,delete", HostTests.Menu(site, "documentTypes", "1002"));
+        foreach (var action in new[] { "ReportPack", "ImportPack" })
+            Assert.Equal(HttpStatusCode.InternalServerError, site.Client.PostAsync(Site.Api + action, new StringContent("{}", null, "application/json")).Result.StatusCode);
     }
 
     [Fact]

@@ -317,7 +317,7 @@ public class SyncPackService
         ["key"] = item.Key,
         ["type"] = item.Type,
         ["name"] = item.Name,
-        ["parentKey"] = _site.Get(item.ParentId)?.Key,
+        ["parentKey"] = _site.Get(item.ParentId)?.Key.ToString(),
         ["data"] = item.Data,
     };
 
