@@ -57,6 +57,7 @@ public class HostTests(DefaultSite site) : IClassFixture<DefaultSite>
         var manifests = site.Get(Site.Host + "manifests");
         Assert.Equal(7, manifests["scripts"].Count());
         Assert.Equal(["/App_Plugins/uSyncExporter/usyncexporter.css"], manifests["stylesheets"].Values<string>());
+        Assert.All(manifests["scripts"].Concat(manifests["stylesheets"]), x => site.Client.GetAsync((string)x).Result.EnsureSuccessStatusCode());
     }
 
     [Fact]
@@ -86,6 +87,7 @@ public class HostTests(DefaultSite site) : IClassFixture<DefaultSite>
         Assert.Equal("Exporter", (string)node["name"]);
         Assert.True((bool)node["metaData"]["disabled"]);
         Assert.Equal("/App_Plugins/uSyncExporter/backoffice/uSyncExporter/dashboard.html", (string)node["metaData"]["view"]);
+        site.Client.GetAsync((string)node["metaData"]["view"]).Result.EnsureSuccessStatusCode();
     }
 
     [Theory]

@@ -82,10 +82,10 @@ public static class BackOfficeEndpoints
         });
 
         app.MapGet($"{root}/trees", (Dictionary<string, Type> trees) => Json(
-            SiteData.Trees.Select(x => new { alias = x.Key, section = x.Value.Section })
+            SiteData.Trees.Select(x => new { alias = x.Key, section = x.Value.Section, entityType = x.Value.Types[0] })
                 .Concat(trees.Values.Select(x => x.GetCustomAttribute<TreeAttribute>())
                     .Where(x => x.TreeUse.HasFlag(TreeUse.Main))
-                    .Select(x => new { alias = x.TreeAlias, section = x.SectionAlias }))))
+                    .Select(x => new { alias = x.TreeAlias, section = x.SectionAlias, entityType = (string)null }))))
             .RequireAuthorization();
 
         app.MapGet($"{root}/tree/{{alias}}", (string alias, string id, SiteData site, Dictionary<string, Type> trees, IServiceProvider services) =>
