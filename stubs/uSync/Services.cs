@@ -312,14 +312,15 @@ public class SyncPackService
         return SyncPackResponseHelper.Succeed(true);
     }
 
-    private JObject PackItem(SiteItem item) => new()
+    /// <summary>Round-tripped through JSON text, so that it compares equal with an item read from a pack.</summary>
+    private JObject PackItem(SiteItem item) => JObject.Parse(JsonConvert.SerializeObject(new
     {
-        ["key"] = item.Key,
-        ["type"] = item.Type,
-        ["name"] = item.Name,
-        ["parentKey"] = _site.Get(item.ParentId)?.Key.ToString(),
-        ["data"] = item.Data,
-    };
+        key = item.Key,
+        type = item.Type,
+        name = item.Name,
+        parentKey = _site.Get(item.ParentId)?.Key,
+        data = item.Data,
+    }));
 
     private static JObject Action(JObject item, string change, string[] details)
         => new() { ["name"] = item["name"], ["type"] = item["type"], ["key"] = item["key"], ["change"] = change, ["details"] = new JArray(details) };
