@@ -75,9 +75,7 @@ namespace uSync.BackOffice.SyncHandlers
 {
     public enum HandlerActions
     {
-        None,
         Export,
-        Import,
     }
 
     /// <summary>A handler for one entity type that the site holds.</summary>

@@ -311,9 +311,7 @@ namespace uSync.Expansions.Core.Queue.Models
 {
     public enum LogEntrtyStatus
     {
-        Pending,
         Complete,
-        Failed,
     }
 
     public class SyncLogEntry
@@ -329,8 +327,6 @@ namespace uSync.Expansions.Core.Queue.Models
         public string User { get; set; }
 
         public string Message { get; set; }
-
-        public DateTime Created { get; set; } = DateTime.UtcNow;
     }
 }
 
