@@ -73,7 +73,7 @@ public class ExportTests(DefaultSite site) : IClassFixture<DefaultSite>
     }
 
     [Fact]
-    public void Export_of_a_media_folder_root_packs_the_tree_and_its_files()
+    public void Export_of_the_media_root_packs_the_tree_and_its_files()
     {
         var pack = Export(site, new[] { new { id = "-1", entityType = "media", includeChildren = true } }, files: false);
 
