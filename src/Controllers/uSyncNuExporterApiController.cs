@@ -331,10 +331,11 @@ namespace uSync.Exporter.Controllers
                 IncrementStep(steps, exportResponse, request.CreateRestore);
 
                 // Progress is measured over the same steps the paging walks, so when no restore
-                // point is requested the RestorePoint step is left out and the bar can still reach
-                // its end.
+                // point is requested the RestorePoint step is left out of the list and of the step
+                // index counted in it, and the bar can still reach its end.
                 var progressSteps = steps.Where(x => request.CreateRestore || x.Name != "RestorePoint");
-                exportResponse.Progress = SyncStepProgressHelper.UpdateProgress(progressSteps, exportResponse.StepIndex);
+                var progressIndex = steps.Take(exportResponse.StepIndex).Count(x => request.CreateRestore || x.Name != "RestorePoint");
+                exportResponse.Progress = SyncStepProgressHelper.UpdateProgress(progressSteps, progressIndex);
 
                 return exportResponse;
             }
