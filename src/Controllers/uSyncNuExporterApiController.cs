@@ -80,8 +80,6 @@ namespace uSync.Exporter.Controllers
             _handlerService = handlerService;
             _disableImport = _options.ImportIsDisabled();
 
-            var _ = hostingEnvironment.SiteName;
-
             InitializeSteps();
 
             _backOfficeSecurityAccessor = backOfficeSecurityAccessor;
@@ -308,7 +306,7 @@ namespace uSync.Exporter.Controllers
                 UpdateRequestFromConfig(request.Request);
 
                 request.Request.AdditionalData["name"] = request.Name ?? "sync-pack.file";
-                request.Request.Callbacks = new HubClientService(_hubContext, request.ClientId)?.Callbacks();
+                request.Request.Callbacks = new HubClientService(_hubContext, request.ClientId).Callbacks();
 
                 var step = steps[request.StepIndex];
 
