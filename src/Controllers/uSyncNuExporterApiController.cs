@@ -354,7 +354,7 @@ namespace uSync.Exporter.Controllers
             if (fileStream is not null)
             {
                 // The download name is the request name with the .usync extension.
-                var filename = $"{request.Name}.usync";
+                var filename = $"{request.Name}.{uSyncExporter.ExportPackExtension}";
                 var contentType = "application/x-zip-compressed";
 
                 return new FileStreamResult(fileStream, contentType)
@@ -431,7 +431,7 @@ namespace uSync.Exporter.Controllers
                 _ = System.Net.Http.Headers.ContentDispositionHeaderValue.Parse(file.ContentDisposition).FileName;
                 // The file is stored under a random name, so the name sent by the client never
                 // becomes part of the saved path.
-                var savedName = Path.Combine(folderLocation, Path.GetRandomFileName() + ".usync");
+                var savedName = Path.Combine(folderLocation, $"{Path.GetRandomFileName()}.{uSyncExporter.ExportPackExtension}");
 
                 using (var stream = new FileStream(savedName, FileMode.Create))
                 {

@@ -120,7 +120,7 @@ public class ExporterMenuRenderingHandler : INotificationHandler<MenuRenderingNo
 
                 // The dialog path includes the tree alias, so each tree needs its own
                 // groupdialog.html under that folder.
-                var view = _uriUtility.ToAbsolute($"/App_Plugins/uSyncExporter/{notification.TreeAlias}/groupdialog.html");
+                var view = _uriUtility.ToAbsolute($"{uSyncExporter.PluginFolder}/{notification.TreeAlias}/groupdialog.html");
 
                 menuItem.LaunchDialogView(view, _textService.Localize("usyncexport", "exportGroup"));
 
@@ -165,7 +165,7 @@ public class ExporterMenuRenderingHandler : INotificationHandler<MenuRenderingNo
             SeparatorBefore = false
         };
 
-        var url = _uriUtility.ToAbsolute("/App_Plugins/uSyncExporter/export.html");
+        var url = _uriUtility.ToAbsolute($"{uSyncExporter.PluginFolder}/export.html");
         menuItem.LaunchDialogView(url, _textService.Localize("usyncexport", "exportHeading"));
 
         return menuItem;

@@ -35,7 +35,7 @@ public class ExporterServerVariablesHandler : INotificationHandler<ServerVariabl
         // too. Add throws if the "uSyncExporter" key is already present.
         variables.Add("uSyncExporter", new Dictionary<string, object>
         {
-            { "exporterPluginPath", "/App_Plugins/uSyncExporter" },
+            { "exporterPluginPath", uSyncExporter.PluginFolder },
             { "exporterService", _linkGenerator.GetUmbracoApiServiceBaseUrl<uSyncNuExporterApiController>(controller => controller.GetApi()) },
             { "exporterDisableImport", _exporterOptions.ImportIsDisabled() }
         });
