@@ -117,7 +117,7 @@ public static class uSyncExporterBuilderExtensions
             manifests.Add(new PackageManifest
             {
                 PackageName = "uSync " + uSyncExporter.AppName,
-                BundleOptions = global::Umbraco.Cms.Core.Manifest.BundleOptions.Independent,
+                BundleOptions = BundleOptions.Independent,
                 Version = uSyncExporter.AppVersion,
 
                 Scripts = [

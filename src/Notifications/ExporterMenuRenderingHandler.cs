@@ -109,7 +109,7 @@ public class ExporterMenuRenderingHandler : INotificationHandler<MenuRenderingNo
             var entity = _entityService.Get(nodeId);
             // Only media type, data type and document type folders get a folder export; other
             // entities get the normal export item.
-            if (entity is not null && containerTypes.Contains(entity.NodeObjectType) is true)
+            if (entity is not null && containerTypes.Contains(entity.NodeObjectType))
             {
                 var menuItem = new MenuItem("usyncgroupExport", _textService.Localize("usyncexport", "exportFolder"))
                 {
