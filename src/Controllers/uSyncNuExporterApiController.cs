@@ -332,7 +332,7 @@ namespace uSync.Exporter.Controllers
                 // point is requested the RestorePoint step is left out of the list and of the step
                 // index counted in it, and the bar can still reach its end.
                 var progressSteps = steps.Where(x => request.CreateRestore || x.Name != "RestorePoint");
-                var progressIndex = steps.Take(exportResponse.StepIndex).Count(x => request.CreateRestore || x.Name != "RestorePoint");
+                var progressIndex = progressSteps.Count(x => steps.IndexOf(x) < exportResponse.StepIndex);
                 exportResponse.Progress = SyncStepProgressHelper.UpdateProgress(progressSteps, progressIndex);
 
                 return exportResponse;
